@@ -1,0 +1,12 @@
+// Stand-in for the update client library, which no registry serves: only what the SESU data collector brick calls.
+namespace FlxDotNetClient
+{
+    public class Licensing : ILicensing
+    {
+        public LicenseManager LicenseManager { get; } = new LicenseManager();
+
+        public void Dispose()
+        {
+        }
+    }
+}
