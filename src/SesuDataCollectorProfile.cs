@@ -321,10 +321,10 @@ namespace JaldeMex.SesuDataCollectorBrick
                 var pGroup = _profileGroups[group];
                 if (pGroup.Values.ContainsKey(name))
                 {
-                    // Unlike group removal, this change is not written to the file until the next
-                    // save.
+                    // As with group removal, the file is rewritten at once.
                     pGroup.Values.Remove(name);
                     removed = true;
+                    SaveProfileGroups();
                 }
             }
             if (!removed)

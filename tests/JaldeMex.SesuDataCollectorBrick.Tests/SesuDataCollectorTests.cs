@@ -64,7 +64,11 @@ namespace JaldeMex.SesuDataCollectorBrick.Tests
         [Fact]
         public void Remove_RemovesOnlyWhatItNames()
         {
+            WriteProfileFile();
             var profile = NewCollector().Profile;
+            profile.RemoveProfileDataValue("Usage", "Starts");
+            Assert.Null(NewCollector().Profile.GetProfileDataValue("Usage", "Starts"));
+
             profile.CreateProfileData("Usage", "Starts", "3");
             profile.CreateProfileData("Usage", "Mode", "Full");
             profile.CreateProfileData("System", "Os", "Linux");
@@ -99,8 +103,8 @@ namespace JaldeMex.SesuDataCollectorBrick.Tests
             Assert.Equal(sent.Concat(sent), File.ReadAllLines(uploadsPath));
         }
 
-        [Fact]
-        public void Constructor_LoadsFileOfItsProductVersion()
+        // Writes the file of version 1.2 holding Usage/Starts = 3.
+        private void WriteProfileFile()
         {
             var group = new ProfileGroup();
             group.Values.Add("Starts", new ProfileValue() { Value = "3", IsAlreadyUploaded = true });
@@ -110,6 +114,12 @@ namespace JaldeMex.SesuDataCollectorBrick.Tests
             {
                 new XmlSerializer(typeof(SerializableDictionary<string, ProfileGroup>)).Serialize(fs, groups);
             }
+        }
+
+        [Fact]
+        public void Constructor_LoadsFileOfItsProductVersion()
+        {
+            WriteProfileFile();
 
             Assert.Equal("3", NewCollector().Profile.GetProfileDataValue("Usage", "Starts"));
             Assert.Null(NewCollector("1.3").Profile.GetProfileDataValue("Usage", "Starts"));
