@@ -304,8 +304,7 @@ namespace JaldeMex.SesuDataCollectorBrick
             }
             else
             {
-                var exMsg = $"RemoveProfileDataGroup: group name {group} not found";
-                Log.Error(exMsg);
+                Log.Error($"RemoveProfileDataGroup: group name {group} not found");
                 throw new ArgumentException($"group name {group} not found");
             }
         }
@@ -329,8 +328,7 @@ namespace JaldeMex.SesuDataCollectorBrick
             }
             if (!removed)
             {
-                var exMsg = $"RemoveProfileDataGroup: group name {group} not found";
-                Log.Error(exMsg);
+                Log.Error($"RemoveProfileDataGroup: group name {group} not found");
                 throw new ArgumentException($"profile value with name {name} was not found in group {group}");
             }
         }
